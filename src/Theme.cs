@@ -15,7 +15,7 @@ namespace CyneRo {
   /// Any exception from the action is caught and shown in a message box titled Restart, so a
   /// failing click handler never leaves the Click event.
   /// </summary>
-  public static Button Button(string title,Action action,bool primary){var b=new Button{Text=title,AutoSize=true,Height=38,MinimumSize=new Size(100,38),FlatStyle=FlatStyle.Flat,BackColor=primary?Teal:Color.White,ForeColor=primary?Color.White:Navy,Cursor=Cursors.Hand,Margin=new Padding(5),Padding=new Padding(9,2,9,2)};b.FlatAppearance.BorderColor=Color.FromArgb(211,220,229);b.Click+=delegate{try{action();}catch(Exception ex){MessageBox.Show(ex.Message,"Restart");}};return b;}
+  public static Button Button(string title,Action action,bool primary=false){var b=new Button{Text=title,AutoSize=true,Height=38,MinimumSize=new Size(100,38),FlatStyle=FlatStyle.Flat,BackColor=primary?Teal:Color.White,ForeColor=primary?Color.White:Navy,Cursor=Cursors.Hand,Margin=new Padding(5),Padding=new Padding(9,2,9,2)};b.FlatAppearance.BorderColor=Color.FromArgb(211,220,229);b.Click+=delegate{try{action();}catch(Exception ex){MessageBox.Show(ex.Message,"Restart");}};return b;}
   /// <summary>
   /// The 104-pixel height holds the 43-pixel title at the top and the 24-pixel subtitle at the
   /// bottom inside 28 pixels of vertical padding, leaving 9 spare.
