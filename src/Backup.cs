@@ -74,12 +74,12 @@ namespace CyneRo
             {
                 if ((File.GetAttributes(file) & FileAttributes.ReparsePoint) != 0) throw new Exception("Bağlantılı dosya desteklenmiyor: " + file);
                 var extension = Path.GetExtension(file).ToLowerInvariant(); if (extension == ".fdb" || extension == ".gdb") throw new Exception("Klasörde Firebird veritabanı var. Veritabanını ayrı Firebird göreviyle yedekleyin.");
-                // The entry name is the path after root with its leading backslash removed, so
+                // The entry name is the path after root with its leading separator removed, so
                 // root C:\Data and file C:\Data\a\b.txt give a\b.txt.
-                zip.CreateEntryFromFile(file, file.Substring(root.Length).TrimStart('\\'), CompressionLevel.Optimal);
+                zip.CreateEntryFromFile(file, file.Substring(root.Length).TrimStart(Path.DirectorySeparatorChar), CompressionLevel.Optimal);
             }
             // Explicit entries ending in '/' keep empty folders in the archive.
-            foreach (var child in Directory.GetDirectories(dir)) { zip.CreateEntry(child.Substring(root.Length).TrimStart('\\').Replace('\\', '/') + "/"); AddFolder(zip, root, child); }
+            foreach (var child in Directory.GetDirectories(dir)) { zip.CreateEntry(child.Substring(root.Length).TrimStart(Path.DirectorySeparatorChar).Replace(Path.DirectorySeparatorChar, '/') + "/"); AddFolder(zip, root, child); }
         }
 
         /// <summary>
@@ -139,12 +139,12 @@ namespace CyneRo
             // jobs, input is the single gbak source.
             if (job.Kind == "Klasör")
             {
-                var dir = Path.GetFullPath(job.Source).TrimEnd('\\');
+                var dir = Path.GetFullPath(job.Source).TrimEnd(Path.DirectorySeparatorChar);
                 if (!Directory.Exists(dir)) throw new Exception("Kaynak klasör bulunamadı.");
-                // Adding a backslash to both sides makes the prefix test match whole path
+                // Adding a separator to both sides makes the prefix test match whole path
                 // segments. C:\Data2\x is therefore not inside C:\Data, while an output inside the
                 // source, which would zip itself, is rejected.
-                if ((Path.GetFullPath(output) + "\\").StartsWith(dir + "\\", StringComparison.OrdinalIgnoreCase)) throw new Exception("Yedek konumu kaynak klasör içinde olamaz.");
+                if ((Path.GetFullPath(output) + Path.DirectorySeparatorChar).StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new Exception("Yedek konumu kaynak klasör içinde olamaz.");
                 using (var zip = ZipFile.Open(output, ZipArchiveMode.Create)) AddFolder(zip, dir, dir);
             }
             else

@@ -19,7 +19,7 @@ using System.Windows.Forms;
 using System.Web.Script.Serialization;
 namespace CyneRo {
  public static class Restore {
-  public const string Local = @"C:\MineFen";
+  public const string Local = @"C:\RestartYedekleme";
   /// <summary>
   /// A name like Shop_&lt;32 hex&gt;_&lt;8 digits&gt;_&lt;6 digits&gt;_&lt;8 hex&gt; yields "Shop"
   /// and the hex id; when it doesn't match, jobId is the empty string and only a trailing _&lt;32
@@ -57,7 +57,7 @@ namespace CyneRo {
   /// A junction or symbolic link at the backup folder is refused, and a denied access is rethrown
   /// as IOException with a message the user can act on.
   /// </summary>
-  public static void EnsureLocal(){ try{ Directory.CreateDirectory(Local); if((File.GetAttributes(Local)&FileAttributes.ReparsePoint)!=0)throw new IOException("Yedek klasörü bir bağlantı olamaz."); }catch(UnauthorizedAccessException){ throw new IOException(@"C:\MineFen klasörüne erişilemiyor. Windows kullanıcısına bu klasörde yazma izni verin."); } }
+  public static void EnsureLocal(){ try{ Directory.CreateDirectory(Local); if((File.GetAttributes(Local)&FileAttributes.ReparsePoint)!=0)throw new IOException("Yedek klasörü bir bağlantı olamaz."); }catch(UnauthorizedAccessException){ throw new IOException(@"C:\RestartYedekleme klasörüne erişilemiyor. Windows kullanıcısına bu klasörde yazma izni verin."); } }
   /// <summary>
   /// The given hash object is disposed here, so each call needs a fresh instance; the result is
   /// lowercase hex with no dashes.
@@ -71,11 +71,11 @@ namespace CyneRo {
   /// <summary>
   /// Entries go into a target.partial-&lt;guid&gt; sibling, which is moved into place only after
   /// every entry passes, and finally deletes it on any failure. Path segments like ".." fail the
-  /// trailing-dot test, and the resolved path must still begin with temp plus a backslash.
+  /// trailing-dot test, and the resolved path must still begin with temp plus a separator.
   /// CreateNew makes a duplicate entry name throw instead of overwriting. Each copy stops once it
   /// would pass the entry's declared length and must match that length exactly.
   /// </summary>
-  public static void Extract(string file,string destination){ CheckFile(file); string full=Path.GetFullPath(destination); string target=full.TrimEnd('\\');if(Directory.Exists(target)||File.Exists(target))throw new Exception("Hedef zaten var. Yeni bir klasör adı seçin.");string temp=target+".partial-"+Guid.NewGuid().ToString("N");Directory.CreateDirectory(temp);try{using(var z=ZipFile.OpenRead(file))foreach(var e in z.Entries){ string clean=e.FullName.Replace('/','\\').TrimEnd('\\');if(!clean.Split('\\').All(x=>x.Length>0&&!x.EndsWith(".")&&!x.EndsWith(" ")&&x.IndexOfAny(Path.GetInvalidFileNameChars())<0&&!System.Text.RegularExpressions.Regex.IsMatch(x,"^(CON|PRN|AUX|NUL|COM[0-9]|LPT[0-9])(\\.|$)",System.Text.RegularExpressions.RegexOptions.IgnoreCase)))throw new InvalidDataException("Arşivde geçersiz dosya yolu var."); string path=Path.GetFullPath(Path.Combine(temp,clean)); if(!path.StartsWith(temp+"\\",StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Güvenli olmayan arşiv yolu."); if(e.FullName.EndsWith("/")||e.FullName.EndsWith("\\"))Directory.CreateDirectory(path);else{Directory.CreateDirectory(Path.GetDirectoryName(path));using(var i=e.Open())using(var o=new FileStream(path,FileMode.CreateNew,FileAccess.Write)){byte[] b=new byte[81920];int r;while((r=i.Read(b,0,b.Length))>0){if(o.Length+r>e.Length)throw new InvalidDataException("Arşiv boyutu hatalı.");o.Write(b,0,r);}if(o.Length!=e.Length)throw new InvalidDataException("Arşiv eksik.");}File.SetLastWriteTime(path,e.LastWriteTime.LocalDateTime);}}Directory.Move(temp,target);}finally{if(Directory.Exists(temp))Directory.Delete(temp,true);} }
+  public static void Extract(string file,string destination){ CheckFile(file); string full=Path.GetFullPath(destination); string target=full.TrimEnd(Path.DirectorySeparatorChar);if(Directory.Exists(target)||File.Exists(target))throw new Exception("Hedef zaten var. Yeni bir klasör adı seçin.");string temp=target+".partial-"+Guid.NewGuid().ToString("N");Directory.CreateDirectory(temp);try{using(var z=ZipFile.OpenRead(file))foreach(var e in z.Entries){ string clean=e.FullName.Replace('/',Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar);if(!clean.Split(Path.DirectorySeparatorChar).All(x=>x.Length>0&&!x.EndsWith(".")&&!x.EndsWith(" ")&&x.IndexOfAny(Path.GetInvalidFileNameChars())<0&&!System.Text.RegularExpressions.Regex.IsMatch(x,"^(CON|PRN|AUX|NUL|COM[0-9]|LPT[0-9])(\\.|$)",System.Text.RegularExpressions.RegexOptions.IgnoreCase)))throw new InvalidDataException("Arşivde geçersiz dosya yolu var."); string path=Path.GetFullPath(Path.Combine(temp,clean)); if(!path.StartsWith(temp+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Güvenli olmayan arşiv yolu."); if(e.FullName.EndsWith("/")||e.FullName.EndsWith("\\"))Directory.CreateDirectory(path);else{Directory.CreateDirectory(Path.GetDirectoryName(path));using(var i=e.Open())using(var o=new FileStream(path,FileMode.CreateNew,FileAccess.Write)){byte[] b=new byte[81920];int r;while((r=i.Read(b,0,b.Length))>0){if(o.Length+r>e.Length)throw new InvalidDataException("Arşiv boyutu hatalı.");o.Write(b,0,r);}if(o.Length!=e.Length)throw new InvalidDataException("Arşiv eksik.");}File.SetLastWriteTime(path,e.LastWriteTime.LocalDateTime);}}Directory.Move(temp,target);}finally{if(Directory.Exists(temp))Directory.Delete(temp,true);} }
   /// <summary>
   /// The wait is 4*3600*1000 = 14,400,000 ms, or four hours, before the process is killed.
   /// Credentials go through ISC_USER and ISC_PASSWORD rather than the command line. Success needs
