@@ -31,7 +31,13 @@ namespace CyneRo
         /// Metadata endpoint for folder creation, listing and patching; file content goes to the
         /// separate upload endpoint in Upload.
         /// </summary>
-        const string FilesUrl = "https://www.googleapis.com/drive/v3/files";
+        internal static string FilesUrl => Url("https://www.googleapis.com/drive/v3/files");
+
+        /// <summary>
+        /// RESTART_GOOGLE_URL, when set, replaces the scheme and host of a Google address; unset,
+        /// the address stays as written.
+        /// </summary>
+        static string Url(string address) { string site = Environment.GetEnvironmentVariable("RESTART_GOOGLE_URL"); return string.IsNullOrEmpty(site) ? address : site.TrimEnd('/') + new Uri(address).PathAndQuery; }
 
         // Tek bir paylaşılan HttpClient örneği kullanılır. Zaman aşımı tüm akışı kapsar (başlık + gövde): 60 dk üst sınır.
         static readonly HttpClient Http = new HttpClient(new HttpClientHandler()) { Timeout = TimeSpan.FromMinutes(60) };
@@ -68,7 +74,7 @@ namespace CyneRo
         /// </summary>
         static async Task<Dictionary<string, object>> Token(Dictionary<string, string> fields)
         {
-            using (HttpResponseMessage response = await Http.PostAsync("https://oauth2.googleapis.com/token", new FormUrlEncodedContent(fields)))
+            using (HttpResponseMessage response = await Http.PostAsync(Url("https://oauth2.googleapis.com/token"), new FormUrlEncodedContent(fields)))
             { string body = await response.Content.ReadAsStringAsync(); if (!response.IsSuccessStatusCode) throw new Exception("Google yetkilendirmesi başarısız (" + (int)response.StatusCode + "). Google bağlantısını yenileyin veya istemci ayarlarını kontrol edin."); return Store.Json.Deserialize<Dictionary<string, object>>(body); }
         }
 
@@ -92,7 +98,7 @@ namespace CyneRo
                 string challenge = B64(hash);
                 // offline access plus prompt=consent asks for a refresh token, which the check
                 // after the exchange requires.
-                string url = "https://accounts.google.com/o/oauth2/v2/auth?client_id=" + Uri.EscapeDataString(s.ClientId) +
+                string url = Url("https://accounts.google.com/o/oauth2/v2/auth?client_id=") + Uri.EscapeDataString(s.ClientId) +
                              "&redirect_uri=" + Uri.EscapeDataString(redirect) +
                              "&response_type=code&scope=" + Uri.EscapeDataString("https://www.googleapis.com/auth/drive.file") +
                              "&access_type=offline&prompt=consent&state=" + state +
@@ -273,7 +279,7 @@ namespace CyneRo
         internal static async Task<string> Upload(Settings s, string file, string token, HttpClient client)
         {
             long size = new FileInfo(file).Length; string location;
-            using (HttpRequestMessage request = Request(HttpMethod.Post, "https://www.googleapis.com/upload/drive/v3/files?uploadType=resumable&fields=id,size,md5Checksum", token))
+            using (HttpRequestMessage request = Request(HttpMethod.Post, Url("https://www.googleapis.com/upload/drive/v3/files?uploadType=resumable&fields=id,size,md5Checksum"), token))
             {
                 request.Content = new StringContent(Store.Json.Serialize(new { name = Path.GetFileName(file), parents = new[] { s.DriveFolder } }), Encoding.UTF8, "application/json");
                 request.Headers.Add("X-Upload-Content-Type", "application/octet-stream"); request.Headers.Add("X-Upload-Content-Length", size.ToString());

@@ -87,7 +87,7 @@ namespace CyneRo {
   /// A new token is fetched for every request. Headers-only completion lets callers stream the
   /// body, and the caller must dispose the response it gets back.
   /// </summary>
-  static async Task<System.Net.Http.HttpResponseMessage> Get(Settings settings,string suffix){ string token=await GoogleDrive.Access(settings);using(var request=new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get,"https://www.googleapis.com/drive/v3/files"+suffix)){ request.Headers.Authorization=new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",token);var response=await http.SendAsync(request,System.Net.Http.HttpCompletionOption.ResponseHeadersRead);if(!response.IsSuccessStatusCode){response.Dispose();throw new Exception("Drive yedeğine erişilemedi. Hesap bağlantısını kontrol edin.");}return response; } }
+  static async Task<System.Net.Http.HttpResponseMessage> Get(Settings settings,string suffix){ string token=await GoogleDrive.Access(settings);using(var request=new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get,GoogleDrive.FilesUrl+suffix)){ request.Headers.Authorization=new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",token);var response=await http.SendAsync(request,System.Net.Http.HttpCompletionOption.ResponseHeadersRead);if(!response.IsSuccessStatusCode){response.Dispose();throw new Exception("Drive yedeğine erişilemedi. Hesap bağlantısını kontrol edin.");}return response; } }
   /// <summary>
   /// Follows nextPageToken until it comes back empty, taking 100 items per page newest first and
   /// keeping only .zip and .fbk names.
