@@ -23,7 +23,11 @@ namespace CyneRo {
  /// </summary>
  public class Release { public string version,zipHash,exeHash,notes,signature; }
  public static class Updates {
-  public const string Site="https://backup-updates.example/",Package="indir/RestartYedekleme.zip",Exe="RestartYedekleme.exe";
+  /// <summary>
+  /// RESTART_UPDATE_URL, when set, replaces the update site.
+  /// </summary>
+  public static readonly string Site=Environment.GetEnvironmentVariable("RESTART_UPDATE_URL")??"https://backup-updates.example/";
+  public const string Package="indir/RestartYedekleme.zip",Exe="RestartYedekleme.exe";
   static readonly HttpClient Client=NewClient();
   public static Version Current=>new Version(System.Diagnostics.FileVersionInfo.GetVersionInfo(typeof(Updates).Assembly.Location).FileVersion);
   public static string Label=>Current.ToString(Current.Revision>0?4:Current.Build>0?3:2);
