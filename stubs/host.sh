@@ -37,8 +37,9 @@ done
 sh stubs/machine-guid.sh
 export PATH=$repo/stubs:$PATH
 if [ -z "${DISPLAY:-}" ]; then
-  Xvfb :87 -screen 0 1400x900x24 -nolisten tcp >/dev/null 2>&1 & pids+=($!)
-  export DISPLAY=:87
+  n=87; while [ -e /tmp/.X$n-lock ]; do n=$((n + 1)); done
+  Xvfb :$n -screen 0 1400x900x24 -nolisten tcp >/dev/null 2>&1 & pids+=($!)
+  export DISPLAY=:$n
 fi
 python3 stubs/drive.py 8770 & pids+=($!)
 export RESTART_GOOGLE_URL=http://127.0.0.1:8770
