@@ -116,8 +116,8 @@ class Handler(BaseHTTPRequestHandler):
                 where = "http://%s/upload/drive/v3/files?uploadType=resumable&upload_id=%s" % (self.headers["Host"], session)
                 return self.answer(200, headers=[("Location", where)])
             if self.command == "PUT" and query.get("upload_id") in sessions:
-                f = create(sessions.pop(query["upload_id"]), self.body())
-                return self.answer(200, {"id": f["id"], "size": str(len(f["data"])), "md5Checksum": hashlib.md5(f["data"]).hexdigest()})
+                f = metadata(create(sessions.pop(query["upload_id"]), self.body()))
+                return self.answer(200, {k: f[k] for k in ("id", "size", "md5Checksum")})
         self.body()
         return self.answer(404, {"error": "notFound"})
 
