@@ -9,14 +9,13 @@ namespace CyneRo.Tests
 {
     public class BackupRulesTests
     {
-        static string Message(Action action) => Assert.ThrowsAny<Exception>(action).Message;
 
         [Fact]
         public void NormalizeTimesSortsAndDeduplicatesAndRefusesBadOrEmptyInput()
         {
             Assert.Equal("08:00, 19:00", Backup.NormalizeTimes("19:00;8:00 8:00"));
-            Assert.Equal("Saatleri 08:00, 13:30, 19:00 biçiminde girin.", Message(() => Backup.NormalizeTimes("8:00, 25:00")));
-            Assert.Equal("En az bir saat girin.", Message(() => Backup.NormalizeTimes(" ;, ")));
+            Assert.Equal("Saatleri 08:00, 13:30, 19:00 biçiminde girin.", Host.Message(() => Backup.NormalizeTimes("8:00, 25:00")));
+            Assert.Equal("En az bir saat girin.", Host.Message(() => Backup.NormalizeTimes(" ;, ")));
         }
 
         [Fact]
@@ -60,8 +59,8 @@ namespace CyneRo.Tests
         public void QuoteTrimsTrailingBackslashesAndRefusesQuotesAndLineBreaks()
         {
             Assert.Equal("\"C:\\Data\"", Backup.Quote("C:\\Data\\"));
-            Assert.Equal("Yolda geçersiz karakter var.", Message(() => Backup.Quote("a\"b")));
-            Assert.Equal("Yolda geçersiz karakter var.", Message(() => Backup.Quote("a\nb")));
+            Assert.Equal("Yolda geçersiz karakter var.", Host.Message(() => Backup.Quote("a\"b")));
+            Assert.Equal("Yolda geçersiz karakter var.", Host.Message(() => Backup.Quote("a\nb")));
         }
 
         /// <summary>A completed batch holding one backup and its sidecar, its marker dated at marker.</summary>

@@ -31,10 +31,10 @@ namespace CyneRo.Tests
             return file;
         }
 
-        static async Task<string> UploadBatch(Settings settings, Job job, string token)
+        static async Task<string> UploadBatch(Settings settings, Job job, string token, string file)
         {
             var batch = await GoogleDrive.Batch(settings.DriveFolder, CyneRo.Backup.BatchName(job, DateTime.Now), token);
-            await GoogleDrive.Upload(new Settings { DriveFolder = batch }, Backup(job, "yedek"), token);
+            await GoogleDrive.Upload(new Settings { DriveFolder = batch }, file, token);
             return batch;
         }
 
@@ -44,9 +44,8 @@ namespace CyneRo.Tests
             var settings = await Connected(); var job = new Job();
             var token = await GoogleDrive.Access(settings);
             await GoogleDrive.EnsureFolder(settings, token);
-            var batch = await GoogleDrive.Batch(settings.DriveFolder, CyneRo.Backup.BatchName(job, DateTime.Now), token);
             var file = Backup(job, "kasa defteri");
-            await GoogleDrive.Upload(new Settings { DriveFolder = batch }, file, token);
+            await UploadBatch(settings, job, token, file);
             var item = (await Restore.List(settings)).Single(x => x.name == Path.GetFileName(file));
             var copy = Path.Combine(Host.NewFolder(), "copy.zip");
             await Restore.Download(settings, item, copy);
@@ -67,12 +66,12 @@ namespace CyneRo.Tests
             {
                 for (int i = 0; i < 3; i++)
                 {
-                    batches.Add(await UploadBatch(settings, job, token));
+                    batches.Add(await UploadBatch(settings, job, token, Backup(job, "yedek")));
                     await GoogleDrive.FinishBatch(settings, job, batches[i], 1, token, http);
                 }
                 Assert.Equal(2, (await Restore.List(settings)).Count(x => x.name.Contains(job.Id)));
                 await GoogleDrive.Upload(new Settings { DriveFolder = batches[1] }, Backup(job, "sonradan"), token);
-                batches.Add(await UploadBatch(settings, job, token));
+                batches.Add(await UploadBatch(settings, job, token, Backup(job, "yedek")));
                 var error = await Assert.ThrowsAsync<IOException>(() => GoogleDrive.FinishBatch(settings, job, batches[3], 1, token, http));
                 Assert.StartsWith("İçeriği değişen Drive klasörü korundu: ", error.Message);
             }

@@ -46,8 +46,8 @@ namespace CyneRo.Tests
         [Fact]
         public void WrongPasswordFailsWithGbaksMessageAndThePasswordMasked()
         {
-            var error = Assert.ThrowsAny<Exception>(() => Backup.Create(Database("password"), Path.Combine(Host.NewFolder(), "x.fbk")));
-            Assert.Equal("Firebird yedeği başarısız (gbak 1). gbak: ERROR:Your user name and *** are not defined. Ask your database administrator to set up a Firebird login.", error.Message);
+            var message = Host.Message(() => Backup.Create(Database("password"), Path.Combine(Host.NewFolder(), "x.fbk")));
+            Assert.Equal("Firebird yedeği başarısız (gbak 1). gbak: ERROR:Your user name and *** are not defined. Ask your database administrator to set up a Firebird login.", message);
         }
 
         [Fact]
@@ -63,9 +63,9 @@ namespace CyneRo.Tests
         {
             var folder = Host.NewFolder(); var fbk = Path.Combine(folder, "sample.fbk");
             File.WriteAllText(fbk, "fbk");
-            Assert.StartsWith("Firebird kurulumundaki gbak.exe", Assert.ThrowsAny<Exception>(() => Restore.Database(fbk, Path.Combine(folder, "new.fdb"), "/usr/bin/gbak", "SYSDBA", Password)).Message);
+            Assert.StartsWith("Firebird kurulumundaki gbak.exe", Host.Message(() => Restore.Database(fbk, Path.Combine(folder, "new.fdb"), "/usr/bin/gbak", "SYSDBA", Password)));
             File.WriteAllText(Path.Combine(folder, "taken.fdb"), "");
-            Assert.StartsWith("Var olan bir yerel klasörde", Assert.ThrowsAny<Exception>(() => Restore.Database(fbk, Path.Combine(folder, "taken.fdb"), Gbak, "SYSDBA", Password)).Message);
+            Assert.StartsWith("Var olan bir yerel klasörde", Host.Message(() => Restore.Database(fbk, Path.Combine(folder, "taken.fdb"), Gbak, "SYSDBA", Password)));
         }
     }
 }

@@ -43,9 +43,9 @@ namespace CyneRo.Tests
         {
             var source = Host.NewFolder(); var work = Host.NewFolder();
             File.WriteAllText(Path.Combine(source, "a.txt"), "x");
-            Assert.Equal("Yedek konumu kaynak klasör içinde olamaz.", Assert.ThrowsAny<System.Exception>(() => Backup.Create(new Job { Source = source }, Path.Combine(source, "self.zip"))).Message);
+            Assert.Equal("Yedek konumu kaynak klasör içinde olamaz.", Host.Message(() => Backup.Create(new Job { Source = source }, Path.Combine(source, "self.zip"))));
             File.WriteAllText(Path.Combine(source, "DATA.FDB"), "x");
-            Assert.StartsWith("Klasörde Firebird veritabanı var.", Assert.ThrowsAny<System.Exception>(() => Backup.Create(new Job { Source = source }, Path.Combine(work, "b.zip"))).Message);
+            Assert.StartsWith("Klasörde Firebird veritabanı var.", Host.Message(() => Backup.Create(new Job { Source = source }, Path.Combine(work, "b.zip"))));
         }
     }
 }

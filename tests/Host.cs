@@ -3,9 +3,11 @@ using System.IO;
 
 namespace CyneRo.Tests
 {
-    /// <summary>Fresh folders for a test, and where the repository's stubs are.</summary>
+    /// <summary>Fresh folders for a test, where the repository's stubs are, and a refusal's message.</summary>
     static class Host
     {
+        public static string Message(Action action) => Xunit.Assert.ThrowsAny<Exception>(action).Message;
+
         public static string NewFolder()
         {
             var path = Path.Combine(Path.GetTempPath(), "restart-test-" + Guid.NewGuid().ToString("N"));

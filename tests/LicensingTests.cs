@@ -8,7 +8,6 @@ namespace CyneRo.Tests
     /// <summary>Signed licences here use a key the test makes, passed as the publicKey argument; the product's key is never used.</summary>
     public class LicensingTests
     {
-        static string Message(Action action) => Assert.ThrowsAny<Exception>(action).Message;
 
         static string Sign(RSACryptoServiceProvider key, LicenseData data)
         {
@@ -24,9 +23,9 @@ namespace CyneRo.Tests
             Assert.Equal("RB1." + Convert.ToBase64String(Encoding.UTF8.GetBytes(json)), code);
             Assert.Equal(json, Licensing.Normalize(code));
             Assert.Equal(code, Licensing.Code(code));
-            Assert.Equal("Lisans kodu eksik veya hatalı. Kodu yeniden kopyalayın.", Message(() => Licensing.Normalize("RB1.%%%")));
-            Assert.Equal("RB1. ile başlayan lisans kodunu veya imzalı lisans dosyasını kullanın.", Message(() => Licensing.Normalize("lisans")));
-            Assert.Equal("Lisans kodunu yapıştırın veya dosya seçin.", Message(() => Licensing.Normalize(" ")));
+            Assert.Equal("Lisans kodu eksik veya hatalı. Kodu yeniden kopyalayın.", Host.Message(() => Licensing.Normalize("RB1.%%%")));
+            Assert.Equal("RB1. ile başlayan lisans kodunu veya imzalı lisans dosyasını kullanın.", Host.Message(() => Licensing.Normalize("lisans")));
+            Assert.Equal("Lisans kodunu yapıştırın veya dosya seçin.", Host.Message(() => Licensing.Normalize(" ")));
         }
 
         [Fact]
@@ -35,7 +34,7 @@ namespace CyneRo.Tests
             var now = new DateTime(2026, 12, 18, 0, 0, 0, DateTimeKind.Utc);
             Assert.Equal(now.AddDays(10).AddMonths(3), Licensing.Extend(now.AddDays(10), now, 3));
             Assert.Equal(now.AddMonths(12), Licensing.Extend(now.AddDays(-5), now, 12));
-            Assert.Equal("Lisans süresi 3, 6 veya 12 ay olmalıdır.", Message(() => Licensing.Extend(now, now, 4)));
+            Assert.Equal("Lisans süresi 3, 6 veya 12 ay olmalıdır.", Host.Message(() => Licensing.Extend(now, now, 4)));
         }
 
         [Fact]
@@ -47,13 +46,13 @@ namespace CyneRo.Tests
                 var pub = key.ToXmlString(false); var now = DateTime.UtcNow;
                 var data = new LicenseData { Machine = "M1", Customer = "Örnek Lokanta", ExpiresUtc = now.AddDays(30).ToString("o") };
                 Assert.Equal("Örnek Lokanta", Licensing.Verify(Licensing.Code(Sign(key, data)), pub, "M1", now).Customer);
-                Assert.Equal("Lisans imzası geçersiz.", Message(() => Licensing.Inspect(Sign(other, data), pub, "M1")));
-                Assert.Equal("Lisans bu bilgisayara ait değil.", Message(() => Licensing.Inspect(Sign(key, data), pub, "M2")));
+                Assert.Equal("Lisans imzası geçersiz.", Host.Message(() => Licensing.Inspect(Sign(other, data), pub, "M1")));
+                Assert.Equal("Lisans bu bilgisayara ait değil.", Host.Message(() => Licensing.Inspect(Sign(key, data), pub, "M2")));
                 data.Environment = "test";
-                Assert.Equal("Test lisansı müşteri uygulamasında kullanılamaz.", Message(() => Licensing.Verify(Sign(key, data), pub, "M1", now)));
+                Assert.Equal("Test lisansı müşteri uygulamasında kullanılamaz.", Host.Message(() => Licensing.Verify(Sign(key, data), pub, "M1", now)));
                 data.Environment = "live"; data.ExpiresUtc = now.AddDays(-1).ToString("o");
                 Assert.Equal("Örnek Lokanta", Licensing.Inspect(Sign(key, data), pub, "M1").Customer);
-                Assert.StartsWith("Yedekleme lisans süreniz dolmuştur.", Message(() => Licensing.Verify(Sign(key, data), pub, "M1", now)));
+                Assert.StartsWith("Yedekleme lisans süreniz dolmuştur.", Host.Message(() => Licensing.Verify(Sign(key, data), pub, "M1", now)));
             }
         }
     }

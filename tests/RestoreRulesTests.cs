@@ -36,7 +36,7 @@ namespace CyneRo.Tests
             var file = Path.Combine(Host.NewFolder(), "a.zip");
             File.WriteAllText(file, "yedek");
             File.WriteAllText(file + ".sha256", new string('0', 64));
-            Assert.Equal("Yedek bütünlük kontrolünden geçmedi. Başka bir kopya seçin.", Assert.ThrowsAny<Exception>(() => Restore.CheckFile(file)).Message);
+            Assert.Equal("Yedek bütünlük kontrolünden geçmedi. Başka bir kopya seçin.", Host.Message(() => Restore.CheckFile(file)));
         }
     }
 }

@@ -8,24 +8,23 @@ namespace CyneRo.Tests
     public class SetupTests
     {
         static string Client(string id) => "{\"installed\":{\"client_id\":\" " + id + ".apps.googleusercontent.com\",\"client_secret\":\"gizli\"}}";
-        static string Message(Action action) => Assert.ThrowsAny<Exception>(action).Message;
 
         [Fact]
         public void DesktopJsonKeepsADesktopClientAndRefusesAnother()
         {
             Assert.Equal("{\"installed\":{\"client_id\":\"a.apps.googleusercontent.com\",\"client_secret\":\"gizli\"}}", GoogleClient.DesktopJson(Client("a")));
             const string refusal = "Google Cloud’dan indirilen Masaüstü uygulaması türündeki OAuth JSON dosyasını seçin.";
-            Assert.Equal(refusal, Message(() => GoogleClient.DesktopJson("{\"web\":{\"client_id\":\"a.apps.googleusercontent.com\",\"client_secret\":\"gizli\"}}")));
-            Assert.Equal(refusal, Message(() => GoogleClient.DesktopJson(Client("a b"))));
+            Assert.Equal(refusal, Host.Message(() => GoogleClient.DesktopJson("{\"web\":{\"client_id\":\"a.apps.googleusercontent.com\",\"client_secret\":\"gizli\"}}")));
+            Assert.Equal(refusal, Host.Message(() => GoogleClient.DesktopJson(Client("a b"))));
         }
 
         [Fact]
         public void PrepareTakesTheProgramsFileThenTheSettingsThenThePublisherFile()
         {
             var program = Host.NewFolder(); var publisher = Path.Combine(Host.NewFolder(), "google-desktop.dat"); var settings = new Settings();
-            Assert.StartsWith("Google Drive ayar dosyası bulunamadı.", Message(() => GoogleClient.Prepare(settings, program, publisher)));
+            Assert.StartsWith("Google Drive ayar dosyası bulunamadı.", Host.Message(() => GoogleClient.Prepare(settings, program, publisher)));
             File.WriteAllText(Path.Combine(program, "RestartLisansYonetimi.exe"), "");
-            Assert.StartsWith("Önce Lisans Yönetimi", Message(() => GoogleClient.Prepare(settings, program, publisher)));
+            Assert.StartsWith("Önce Lisans Yönetimi", Host.Message(() => GoogleClient.Prepare(settings, program, publisher)));
             File.WriteAllText(publisher, Store.Protect(Client("yayinci")));
             GoogleClient.Prepare(settings, program, publisher);
             Assert.Equal("yayinci.apps.googleusercontent.com", settings.ClientId);
@@ -60,7 +59,7 @@ namespace CyneRo.Tests
             var folder = Host.NewFolder();
             var job = JobPresets.Folder(JobPresets.Names[1], folder);
             Assert.Equal(new[] { "Restoran · Settings", "Klasör", folder }, new[] { job.Name, job.Kind, job.Source });
-            Assert.Equal("Yedeklenecek gerçek klasörü seçin.", Message(() => JobPresets.Folder("Eksik", Path.Combine(folder, "yok"))));
+            Assert.Equal("Yedeklenecek gerçek klasörü seçin.", Host.Message(() => JobPresets.Folder("Eksik", Path.Combine(folder, "yok"))));
         }
     }
 }
