@@ -37,6 +37,10 @@ namespace CyneRo
         /// FormClosing really close the window instead of hiding it.
         /// </summary>
         bool busy, exit;
+        /// <summary>
+        /// Set from the constructor: in preview the timer is never started.
+        /// </summary>
+        readonly bool preview;
         FlowLayoutPanel actions;
         Label licenseBanner;
         readonly TableLayoutPanel stats = new TableLayoutPanel { Dock = DockStyle.Top, ColumnCount = 3, RowCount = 1, Height = 84, Padding = new Padding(16, 12, 16, 0) };
@@ -64,6 +68,7 @@ namespace CyneRo
         /// </summary>
         public MainForm(bool background, bool preview)
         {
+            this.preview = preview;
             nav = new Panel { Dock=DockStyle.Left, Width=193, BackColor=Theme.Navy };
             empty = new Label { Dock=DockStyle.Fill, BackColor=Color.White, ForeColor=Theme.Muted, TextAlign=ContentAlignment.MiddleCenter,
                 Font=new Font("Segoe UI", 12), Text="İlk yedeğinizi planlayın\n\nProgram klasörleri için Hazır yedekler’i seçin.\nDiğer klasörler ve Firebird için Görev ekle’yi kullanın." };
@@ -137,8 +142,8 @@ namespace CyneRo
             menu.Controls.Add(new Label { Text = "   YEDEKLEME    /    " + Updates.Label, Height = 38, Width = 165, Font = new Font("Segoe UI", 9, FontStyle.Bold), ForeColor = Color.FromArgb(109, 218, 201) });
             Action<string, Action> add = (title, action) => { var b = Theme.Button(title, action, false); b.AutoSize = false; b.Size = new Size(158, 46); b.TextAlign = ContentAlignment.MiddleLeft; b.BackColor = title == "Geri yükle" ? Theme.Teal : Color.FromArgb(31, 49, 73); b.ForeColor = Color.White; b.FlatAppearance.MouseOverBackColor = Theme.Teal; b.FlatAppearance.BorderSize = 0; menu.Controls.Add(b); };
             // The timer is stopped while the restore dialog is open so no scheduled backup starts
-            // during a restore; it restarts in finally even if the dialog throws.
-            add("Geri yükle", () => { if (busy) return; timer.Stop(); try { using (var f = new RestoreForm(settings)) f.ShowDialog(this); } finally { timer.Start(); RefreshView(); } });
+            // during a restore; outside preview it restarts in finally even if the dialog throws.
+            add("Geri yükle", () => { if (busy) return; timer.Stop(); try { using (var f = new RestoreForm(settings)) f.ShowDialog(this); } finally { if (!preview) timer.Start(); RefreshView(); } });
             add("Yerel yedekler", () => { Restore.EnsureLocal(); Process.Start("explorer.exe", Backup.Quote(@"C:\RestartYedekleme")); });
             add("Google Drive", async () => await Connect());
             add("Lisans ve ödeme", License);
@@ -174,7 +179,7 @@ namespace CyneRo
                 }
             }
             catch (Exception ex) { MessageBox.Show(this, "Güncelleme tamamlanamadı. " + ex.Message + "\nİnternet bağlantınızı ve uygulama klasörüne yazma izninizi kontrol edin.", "Restart Yedekleme"); }
-            finally { if (!exit) { busy = false; actions.Enabled = true; RefreshView(); timer.Start(); } }
+            finally { if (!exit) { busy = false; actions.Enabled = true; RefreshView(); if (!preview) timer.Start(); } }
         }
 
         /// <summary>

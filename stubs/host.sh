@@ -1,9 +1,10 @@
 #!/usr/bin/env bash
 # Puts this Linux host in the place of the Windows machine the program expects: installs Mono,
-# libgdiplus, Xvfb and Debian's Firebird 3, starts the Firebird server, Xvfb and the Drive
-# stand-in, writes the MachineGuid stand-in and a sample database, and puts stubs/ on PATH.
+# libgdiplus, Xvfb and Debian's Firebird 3, starts the Firebird server, Xvfb, the Drive stand-in
+# and the update site, writes the MachineGuid stand-in and a sample database, and puts stubs/ on
+# PATH.
 #   bash stubs/host.sh test    builds and runs every test (fresh XDG_DATA_HOME each run)
-#   bash stubs/host.sh start   builds and starts RestartYedekleme.exe with the update stand-in
+#   bash stubs/host.sh start   builds and starts RestartYedekleme.exe
 set -euo pipefail
 cd "$(dirname "$0")/.."
 repo=$PWD
@@ -43,6 +44,8 @@ if [ -z "${DISPLAY:-}" ]; then
 fi
 python3 stubs/drive.py 8770 & pids+=($!)
 export RESTART_GOOGLE_URL=http://127.0.0.1:8770
+python3 -m http.server 8771 --bind 127.0.0.1 --directory stubs/update-site >/dev/null 2>&1 & pids+=($!)
+export RESTART_UPDATE_URL=http://127.0.0.1:8771/
 sleep 1
 
 case "${1:-}" in
@@ -53,8 +56,6 @@ case "${1:-}" in
     dotnet build src -c Release -nologo -v q
     bin=$repo/src/bin/Release/net48
     cp stubs/RestartYedekleme.exe.config stubs/restart-google.json "$bin/"
-    python3 -m http.server 8771 --bind 127.0.0.1 --directory stubs/update-site >/dev/null 2>&1 & pids+=($!)
-    export RESTART_UPDATE_URL=http://127.0.0.1:8771/
     cd "$bin" && mono RestartYedekleme.exe ;;
   *) echo "usage: bash stubs/host.sh test|start" >&2; exit 2 ;;
 esac

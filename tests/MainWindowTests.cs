@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -19,6 +21,26 @@ namespace CyneRo.Tests
                 var row = form.Controls.OfType<ListView>().Single().Items.Cast<ListViewItem>().Single();
                 Assert.Equal(new[] { "Muhasebe", "Klasör", "2 saatte bir", "Evet" }, row.SubItems.Cast<ListViewItem.ListViewSubItem>().Take(4).Select(s => s.Text));
                 Assert.Contains("Yedekleme merkezi", form.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).Select(c => c.Text));
+            }
+        }
+
+        [Fact]
+        public void PreviewLeavesTheTimerStoppedAfterTheRestoreDialogAndTheUpdateCheck()
+        {
+            using (var form = new MainForm(false, true))
+            using (var closer = new Timer { Interval = 200 })
+            {
+                var timer = (Timer)typeof(MainForm).GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                var nav = form.Controls.OfType<Panel>().Last();
+                Func<string, Button> button = title => nav.Controls[0].Controls.OfType<Button>().Single(b => b.Text == title);
+                closer.Tick += (s, e) => { foreach (var open in Application.OpenForms.Cast<Form>().Where(f => f != form).ToArray()) open.Close(); };
+                form.Show(); closer.Start();
+                button("Geri yükle").PerformClick();
+                Assert.False(timer.Enabled);
+                button("Güncellemeler").PerformClick();
+                for (var end = DateTime.Now.AddSeconds(20); !nav.Enabled && DateTime.Now < end;) Application.DoEvents();
+                Assert.True(nav.Enabled);
+                Assert.False(timer.Enabled);
             }
         }
     }
