@@ -1,8 +1,10 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using Timer = System.Windows.Forms.Timer;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -10,6 +12,18 @@ namespace CyneRo.Tests
 {
     public class MainWindowTests
     {
+        /// <summary>
+        /// Mono's WindowsFormsSynchronizationContext posts to the thread that made the first one,
+        /// which need not be this test's; this one posts to the window's own thread, as the
+        /// program's single UI thread does.
+        /// </summary>
+        class WindowContext : SynchronizationContext
+        {
+            readonly Control window;
+            public WindowContext(Control window) { this.window = window; }
+            public override void Post(SendOrPostCallback callback, object state) => window.BeginInvoke(callback, state);
+        }
+
         [Fact]
         public void PreviewListsTheJobsOfTheStoredSettings()
         {
@@ -37,8 +51,14 @@ namespace CyneRo.Tests
                 form.Show(); closer.Start();
                 button("Geri yükle").PerformClick();
                 Assert.False(timer.Enabled);
-                button("Güncellemeler").PerformClick();
-                for (var end = DateTime.Now.AddSeconds(20); !nav.Enabled && DateTime.Now < end;) Application.DoEvents();
+                var previous = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(new WindowContext(form));
+                try
+                {
+                    button("Güncellemeler").PerformClick();
+                    for (var end = DateTime.Now.AddSeconds(20); !nav.Enabled && DateTime.Now < end;) Application.DoEvents();
+                }
+                finally { SynchronizationContext.SetSynchronizationContext(previous); }
                 Assert.True(nav.Enabled);
                 Assert.False(timer.Enabled);
             }
