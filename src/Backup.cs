@@ -50,17 +50,17 @@ namespace CyneRo
             // In interval mode the job is due when LastSuccess is missing or unparsable, or when
             // Minutes have passed since it. Stamps are compared in UTC because Run stores them in
             // round-trip "o" form.
-            DateTime last, attempt; var unsuccessful = !DateTime.TryParse(job.LastSuccess, null, DateTimeStyles.RoundtripKind, out last) || now.ToUniversalTime() >= last.ToUniversalTime().AddMinutes(job.Minutes);
+            DateTime last, attempt; var due = !DateTime.TryParse(job.LastSuccess, null, DateTimeStyles.RoundtripKind, out last) || now.ToUniversalTime() >= last.ToUniversalTime().AddMinutes(job.Minutes);
             // A 15-minute back-off after the last attempt keeps a failing job from restarting on
             // every check. A missing attempt allows an immediate run.
-            var canRestore = !DateTime.TryParse(job.LastAttempt, null, DateTimeStyles.RoundtripKind, out attempt) || now.ToUniversalTime() >= attempt.ToUniversalTime().AddMinutes(15);
+            var canRetry = !DateTime.TryParse(job.LastAttempt, null, DateTimeStyles.RoundtripKind, out attempt) || now.ToUniversalTime() >= attempt.ToUniversalTime().AddMinutes(15);
             // Daily mode ignores Minutes and checks only today's slots. A slot is due once it has
             // passed, the last success is before it, and either no attempt was made since the slot
             // or the back-off has elapsed. For example, with slots 08:00 and 13:30 at 14:00 and a
             // last success at 09:00, the 13:30 slot is due. A stamp that fails to parse leaves
             // DateTime.MinValue, which counts as before every slot.
-            if (!string.IsNullOrWhiteSpace(job.DailyTimes)) { var local = now.ToLocalTime(); unsuccessful = false; foreach (var raw in job.DailyTimes.Split(',')) { TimeSpan span; if (!TimeSpan.TryParseExact(raw.Trim(), @"hh\:mm", CultureInfo.InvariantCulture, out span)) continue; var slot = local.Date.Add(span); if (slot <= local && last.ToLocalTime() < slot && (attempt.ToLocalTime() < slot || canRestore)) unsuccessful = true; } return job.Enabled && unsuccessful; }
-            return job.Enabled && unsuccessful && canRestore;
+            if (!string.IsNullOrWhiteSpace(job.DailyTimes)) { var local = now.ToLocalTime(); due = false; foreach (var raw in job.DailyTimes.Split(',')) { TimeSpan span; if (!TimeSpan.TryParseExact(raw.Trim(), @"hh\:mm", CultureInfo.InvariantCulture, out span)) continue; var slot = local.Date.Add(span); if (slot <= local && last.ToLocalTime() < slot && (attempt.ToLocalTime() < slot || canRetry)) due = true; } return job.Enabled && due; }
+            return job.Enabled && due && canRetry;
         }
         /// <summary>
         /// Adds every file under dir recursively, with entry names relative to root. It throws on
@@ -149,11 +149,10 @@ namespace CyneRo
             }
             else
             {
-                var local = input;
                 if (!File.Exists(job.Gbak)) throw new Exception("gbak.exe bulunamadı.");
                 // -b requests a backup and -g skips garbage collection. Credentials go to gbak
                 // through ISC_USER and ISC_PASSWORD instead of the command line.
-                var psi = new ProcessStartInfo(job.Gbak, "-b -g " + Quote(local) + " " + Quote(output)) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
+                var psi = new ProcessStartInfo(job.Gbak, "-b -g " + Quote(input) + " " + Quote(output)) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
                 var pass = Store.Unprotect(job.Password);
                 psi.EnvironmentVariables["ISC_USER"] = job.User;
                 psi.EnvironmentVariables["ISC_PASSWORD"] = pass;
@@ -205,7 +204,7 @@ namespace CyneRo
             var completed = Batches(root).Where(d => d != newest && File.Exists(Path.Combine(d, marker))).OrderByDescending(d => File.GetLastWriteTimeUtc(Path.Combine(d, marker))).ThenByDescending(d => d).Skip(job.KeepLocal - 1).ToArray();
             foreach (var folder in completed)
             {
-                var marker_path = Path.Combine(folder, marker); var names = File.ReadAllLines(marker_path);
+                var markerPath = Path.Combine(folder, marker); var names = File.ReadAllLines(markerPath);
                 // Markers listing non-backup names, names with path parts, or names without this
                 // job's Id are left alone.
                 if (names.Length == 0 || names.Any(n => !Restore.IsBackup(n) || Path.GetFileName(n) != n || !n.Contains("_" + job.Id + "_"))) continue;
@@ -219,7 +218,7 @@ namespace CyneRo
                 foreach (var name in names) { File.Delete(Path.Combine(folder, name)); File.Delete(Path.Combine(folder, name + ".sha256")); }
                 // The marker is deleted last, and the non-recursive delete fails if anything else
                 // appeared.
-                File.Delete(marker_path); Directory.Delete(folder, false);
+                File.Delete(markerPath); Directory.Delete(folder, false);
             }
         }
 
