@@ -177,9 +177,9 @@ namespace CyneRo
             // The advanced group is sized by hand so it flows inside the scrolling second page
             // instead of filling it.
             advanced.Dock = DockStyle.None; advanced.AutoScroll = false; advanced.Height = 166; advanced.Width = 665;
-            Label user2label = Caption("Firebird kullanıcı adı", 26); user2label.Width = 283;
-            Label passwordlabel = Caption("Firebird parolası", 26); passwordlabel.Width = 280;
-            FlowLayoutPanel labels = Row(user2label, passwordlabel);
+            Label userLabel = Caption("Firebird kullanıcı adı", 26); userLabel.Width = 283;
+            Label passwordLabel = Caption("Firebird parolası", 26); passwordLabel.Width = 280;
+            FlowLayoutPanel labels = Row(userLabel, passwordLabel);
             labels.Height = 30;
             advanced.Controls.AddRange(new Control[]
             {
@@ -228,7 +228,7 @@ namespace CyneRo
             next.Enabled = true;
             if (step == 0)
             {
-                // A parola from one backup must never be transferred to another backup.
+                // A password from one backup must never be transferred to another backup.
                 secret = null; password.Clear();
                 Selected();
             }
@@ -326,8 +326,8 @@ namespace CyneRo
                 try
                 {
                     if (!Directory.Exists(root)) continue;
-                    foreach (string day in new[] { root }.Concat(Backup.Batches(root)))
-                        foreach (string path in Directory.GetFiles(day).Where(Restore.IsBackup))
+                    foreach (string directory in new[] { root }.Concat(Backup.Batches(root)))
+                        foreach (string path in Directory.GetFiles(directory).Where(Restore.IsBackup))
                             rows.Add(Make(path, "Bu bilgisayar"));
                 }
                 catch (IOException) { denied = true; }
