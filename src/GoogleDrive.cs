@@ -260,12 +260,11 @@ namespace CyneRo
                     // A folder is binned only if its label matches the job, its current child
                     // count equals the recorded count, and every child passes Restore.IsBackup and
                     // contains "_" + job.Id + "_".
-                    Entry c = (folder.appProperties["restartBatch"] == job.Id && items.Count.ToString() == folder.appProperties["files"] && !items.Any(x => !Restore.IsBackup(x.name) || !x.name.Contains("_" + job.Id + "_"))) ? folder : null;
                     // Throwing stops the loop, so folders already binned earlier in this pass stay
                     // binned and later ones are not examined.
-                    if (c == null) throw new IOException("İçeriği değişen Drive klasörü korundu: " + folder.name);
+                    if (!(folder.appProperties["restartBatch"] == job.Id && items.Count.ToString() == folder.appProperties["files"] && !items.Any(x => !Restore.IsBackup(x.name) || !x.name.Contains("_" + job.Id + "_")))) throw new IOException("İçeriği değişen Drive klasörü korundu: " + folder.name);
                     // Setting trashed moves the folder to the bin rather than deleting it.
-                    await Patch(c.id, new { trashed = true }, token, client);
+                    await Patch(folder.id, new { trashed = true }, token, client);
                 }
             }
         }
