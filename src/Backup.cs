@@ -234,7 +234,7 @@ namespace CyneRo
                 Restore.EnsureLocal();
                 var sources = job.Kind == "Klasör" ? new[] { job.Source } : await Task.Run(() => DatabaseSources(job.Source));
                 var batch = BatchName(job, DateTime.Now);
-                var folder = Path.Combine(@"C:\RestartYedekleme", batch);
+                var folder = Path.Combine(Restore.Local, batch);
                 Directory.CreateDirectory(folder);
                 var errors = new List<string>(); var localFiles = new List<string>();
                 foreach (var source in sources)
@@ -261,7 +261,7 @@ namespace CyneRo
                 // Drive retention and local pruning run after success is recorded, so their
                 // failures only add a warning to Result.
                 try { if (cloud) await GoogleDrive.FinishBatch(settings, job, batchFolder, localFiles.Count); } catch (Exception error) { job.Result += " · Drive saklama uyarısı"; Store.Log(job.Name + " · Drive saklama: " + error.Message); }
-                try { await Task.Run(() => Prune(@"C:\RestartYedekleme", job, folder)); } catch (Exception error) { job.Result += " · Yerel saklama uyarısı"; Store.Log(job.Name + " · Yerel saklama: " + error.Message); }
+                try { await Task.Run(() => Prune(Restore.Local, job, folder)); } catch (Exception error) { job.Result += " · Yerel saklama uyarısı"; Store.Log(job.Name + " · Yerel saklama: " + error.Message); }
             }
             catch (Exception error)
             {

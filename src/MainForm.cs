@@ -144,7 +144,7 @@ namespace CyneRo
             // The timer is stopped while the restore dialog is open so no scheduled backup starts
             // during a restore; outside preview it restarts in finally even if the dialog throws.
             add("Geri yükle", () => { if (busy) return; timer.Stop(); try { using (var f = new RestoreForm(settings)) f.ShowDialog(this); } finally { if (!preview) timer.Start(); RefreshView(); } });
-            add("Yerel yedekler", () => { Restore.EnsureLocal(); Process.Start("explorer.exe", Backup.Quote(@"C:\RestartYedekleme")); });
+            add("Yerel yedekler", () => { Restore.EnsureLocal(); Process.Start("explorer.exe", Backup.Quote(Restore.Local)); });
             add("Google Drive", async () => await Connect());
             add("Lisans ve ödeme", License);
             add("Windows ile başlat", Startup);
@@ -233,7 +233,7 @@ namespace CyneRo
             summary.Text = (string.IsNullOrEmpty(settings.RefreshToken) ? "Google Drive bağlı değil" : "Google Drive yetkisi kayıtlı") + "    •    " + licenseText + "    •    " + (busy ? "İşlem sürüyor" : "Hazır");
             // Shows the last 60 lines of events.log and scrolls to the end; if the file is
             // missing, the previous text stays.
-            string logPath = System.IO.Path.Combine(Store.Root, "events.log"); if (System.IO.File.Exists(logPath)) log.Text = string.Join(Environment.NewLine, System.IO.File.ReadLines(logPath).Reverse().Take(60).Reverse()); log.SelectionStart = log.Text.Length; log.ScrollToCaret();
+            string logPath = Path.Combine(Store.Root, "events.log"); if (File.Exists(logPath)) log.Text = string.Join(Environment.NewLine, File.ReadLines(logPath).Reverse().Take(60).Reverse()); log.SelectionStart = log.Text.Length; log.ScrollToCaret();
         }
         /// <summary>
         /// A null job means a new one is appended; otherwise the edited copy replaces the original

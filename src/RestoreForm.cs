@@ -321,7 +321,7 @@ namespace CyneRo
         {
             List<Archive> rows = new List<Archive>();
             bool denied = false;
-            foreach (string root in new[] { @"C:\RestartYedekleme", Path.Combine(Store.Root, "Backups") })
+            foreach (string root in new[] { Restore.Local, Path.Combine(Store.Root, "Backups") })
             {
                 try
                 {
@@ -410,7 +410,7 @@ namespace CyneRo
             current = item;
             selection.Text = item.Title + "   •   " + item.When;
             filename.Text = item.Database ? "Yeni veritabanı adı (.fdb otomatik eklenir)" : "Yeni klasör adı";
-            folder.Text = Directory.Exists(@"C:\RestartYedekleme") ? @"C:\RestartYedekleme" : Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+            folder.Text = Directory.Exists(Restore.Local) ? Restore.Local : Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             string identity; string title = Restore.ArchiveTitle(item.Path, out identity);
             // Keeps only letters, digits, underscore and hyphen, at most 65 characters; for
             // example, My Data (1) becomes MyData1.
