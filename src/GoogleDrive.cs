@@ -262,7 +262,7 @@ namespace CyneRo
                     // contains "_" + job.Id + "_".
                     // Throwing stops the loop, so folders already binned earlier in this pass stay
                     // binned and later ones are not examined.
-                    if (!(folder.appProperties["restartBatch"] == job.Id && items.Count.ToString() == folder.appProperties["files"] && !items.Any(x => !Restore.IsBackup(x.name) || !x.name.Contains("_" + job.Id + "_")))) throw new IOException("İçeriği değişen Drive klasörü korundu: " + folder.name);
+                    if (folder.appProperties["restartBatch"] != job.Id || items.Count.ToString() != folder.appProperties["files"] || items.Any(x => !Restore.IsBackup(x.name) || !x.name.Contains("_" + job.Id + "_"))) throw new IOException("İçeriği değişen Drive klasörü korundu: " + folder.name);
                     // Setting trashed moves the folder to the bin rather than deleting it.
                     await Patch(folder.id, new { trashed = true }, token, client);
                 }
